@@ -41,6 +41,9 @@ namespace ObdeFen
         [DataMember(Name = "archivos")] public List<Archivo> Archivos = new List<Archivo>();
         [DataMember(Name = "borrar")]   public List<string> Borrar = new List<string>();
         [DataMember(Name = "notas")]    public List<Nota> Notas = new List<Nota>();
+
+        // The serializer skips the initializers above, so a list the manifest omits starts empty here.
+        [OnDeserializing] private void Iniciar(StreamingContext _) { Archivos = new List<Archivo>(); Borrar = new List<string>(); Notas = new List<Nota>(); }
     }
 
     /// <summary>Lo que falta bajar, después de comparar el manifiesto con lo que ya tienes.</summary>

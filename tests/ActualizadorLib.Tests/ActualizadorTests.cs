@@ -54,13 +54,13 @@ namespace ObdeFen.Pruebas
             return local;
         }
 
-        /// <summary>Publica el manifiesto firmado y da un actualizador que confía en la clave.</summary>
-        public Actualizador Nuevo()
+        /// <summary>Publica el manifiesto (M, o el json dado) firmado y da un actualizador que confía en la clave.</summary>
+        public Actualizador Nuevo(string json = null)
         {
             using (var ms = new MemoryStream())
             {
                 new DataContractJsonSerializer(typeof(Manifiesto)).WriteObject(ms, M);
-                Servidor.Rutas["manifiesto.json"] = ms.ToArray();
+                Servidor.Rutas["manifiesto.json"] = json == null ? ms.ToArray() : Bytes(json);
             }
             Servidor.Rutas["manifiesto.sig"] = Bytes(Convert.ToBase64String(clave.SignData(Servidor.Rutas["manifiesto.json"], HashAlgorithmName.SHA256)));
             var q = clave.ExportParameters(false).Q;
@@ -90,6 +90,11 @@ namespace ObdeFen.Pruebas
                 Assert.Equal(new[] { "sub/b.txt", "c.txt" }, plan.Faltan.Select(a => a.Ruta));
                 Assert.Equal(new[] { "viejo.txt" }, plan.Borrar);
                 Assert.Equal("Lanzador.exe", plan.Lanzador?.Ruta);
+
+                // Un manifiesto que no trae "borrar" ni "notas" no tiene nada que borrar ni contar.
+                plan = await e.Nuevo("{\"formato\": 1, \"version\": 5, \"archivos\": []}").Revisar(null);
+                Assert.Empty(plan.Borrar);
+                Assert.Empty(plan.Manifiesto.Notas);
             }
         }
 
