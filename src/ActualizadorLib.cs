@@ -116,15 +116,15 @@ namespace ObdeFen
 
         public bool FirmaValida(byte[] datos, string firmaB64)
         {
-            byte[] r;
-            try { r = Convert.FromBase64String(firmaB64.Trim()); }
+            byte[] firma;
+            try { firma = Convert.FromBase64String(firmaB64.Trim()); }
             catch (FormatException) { return false; }
             // A P-256 signature here is 64 raw bytes (r then s), not DER. Any other length is
             // rejected before verifying.
-            if (r.Length != 64) return false;
+            if (firma.Length != 64) return false;
             var pub = new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = x, Y = y } };
             using (var ecdsa = ECDsa.Create(pub))
-                return ecdsa.VerifyData(datos, r, HashAlgorithmName.SHA256);
+                return ecdsa.VerifyData(datos, firma, HashAlgorithmName.SHA256);
         }
 
         public static string Sha(byte[] datos)
