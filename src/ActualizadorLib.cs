@@ -270,10 +270,10 @@ namespace ObdeFen
                     {
                         // Duplicate entry names in the zip collapse to the first one, so a
                         // repeated name cannot throw while the dictionary is built.
-                        var entrada = paquete.Entries.GroupBy(e => e.FullName).ToDictionary(g => g.Key, g => g.First());
+                        var entradas = paquete.Entries.GroupBy(e => e.FullName).ToDictionary(g => g.Key, g => g.First());
                         foreach (var a in lista)
                         {
-                            if (!entrada.TryGetValue(a.Ruta, out var e)) throw new ErrorActualizador("Al paquete le falta " + a.Ruta);
+                            if (!entradas.TryGetValue(a.Ruta, out var e)) throw new ErrorActualizador("Al paquete le falta " + a.Ruta);
                             byte[] datos;
                             using (var s = e.Open()) using (var ms = new MemoryStream()) { s.CopyTo(ms); datos = ms.ToArray(); }
                             // Each entry is checked again against its own hash, because a valid
